@@ -1,0 +1,3 @@
+namespace IsoDungeons.Launcher;
+
+internal sealed record Latest(string Version, string Tag, string Build, string Manifest);

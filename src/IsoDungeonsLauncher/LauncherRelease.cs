@@ -1,0 +1,3 @@
+namespace IsoDungeons.Launcher;
+
+internal sealed record LauncherRelease(string Commit, Dictionary<string, LauncherFile> Files);

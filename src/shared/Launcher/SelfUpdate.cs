@@ -1,0 +1,5 @@
+namespace IsoDungeons.Launcher;
+
+internal static partial class SelfUpdate
+{
+}
