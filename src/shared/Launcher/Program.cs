@@ -68,7 +68,7 @@ internal static partial class Program
 
         try
         {
-            Console.WriteLine(Edition is null ? $"IsoDungeons launcher ({Version})" : $"IsoDungeons {Edition} edition launcher ({Version})");
+            Console.WriteLine(Console.Title = Edition is null ? $"IsoDungeons launcher ({Version})" : $"IsoDungeons {Edition} edition launcher ({Version})");
             Directory.CreateDirectory(folder);
             string settingsPath = Path.Combine(folder, "launcher.json");
             Settings settings = JsonFiles.Load<Settings>(settingsPath, JsonFiles.Default.Settings) ?? new Settings();
@@ -104,6 +104,21 @@ internal static partial class Program
                 Console.ReadLine();
             }
             return 1;
+        }
+    }
+
+    /// <summary>The newest build's manifest; null when the server can't be reached and a complete build is installed, which then starts as it is.</summary>
+    private static async Task<Manifest?> Manifest(Server server, Install install)
+    {
+        try
+        {
+            Latest latest = (await server.GetJson($"{Platform.Current.Name}/latest.json", JsonFiles.Default.Latest))!;
+            return await server.GetJson(latest.Manifest, JsonFiles.Default.Manifest);
+        }
+        catch (Exception e) when (Server.Unreachable(e) && install.Version is not null)
+        {
+            Console.WriteLine($"The server can't be reached, so IsoDungeons v{install.Version} stays as it is.");
+            return null;
         }
     }
 

@@ -168,6 +168,9 @@ internal sealed class Server : IDisposable
         _ => false,
     };
 
+    /// <summary>No answer at all: no connection, or <c>JsonTimeout</c> ran out. The start that needs no server must still happen then.</summary>
+    public static bool Unreachable(Exception e) => e is HttpRequestException { StatusCode: null } or OperationCanceledException;
+
     private HttpRequestMessage Request(string path)
     {
         // Each part is escaped on its own: an unescaped # would cut the URL off there.
