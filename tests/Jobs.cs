@@ -20,7 +20,7 @@ public sealed class Jobs
         Assert.Contains("Downloading: ", run.Output);
         Assert.Equal(3, Downloads(world, commit));
         Assert.Equal("same", File.ReadAllText(world.InGame("data/b.pak")));
-        Assert.Contains(commit, File.ReadAllText(Path.Combine(world.Dir, "installed.json")));
+        Assert.Contains(commit, world.Installed);
         Assert.False(File.Exists(world.Started));
     }
 
@@ -46,7 +46,7 @@ public sealed class Jobs
         Assert.Equal(1, Downloads(world, commit));
         Assert.Equal("new", File.ReadAllText(world.InGame("data/a.pak")));
         Assert.False(Directory.Exists(world.InGame("maps")));
-        Assert.Contains(commit, File.ReadAllText(Path.Combine(world.Dir, "installed.json")));
+        Assert.Contains(commit, world.Installed);
     }
 
     [Fact]
@@ -83,12 +83,11 @@ public sealed class Jobs
         closed.Start();
         string dead = $"http://127.0.0.1:{((IPEndPoint)closed.LocalEndpoint).Port}/";
         closed.Stop();
-        Dictionary<string, string?> password = new() { ["ISODUNGEONS_PASSWORD"] = World.Password };
-        Run run = await World.Run(World.Launcher, password, "--server", dead, "--dir", world.Dir);
+        Run run = await World.Run(World.Launcher, World.WithPassword, "--server", dead, "--dir", world.Dir);
         Assert.Contains("The server can't be reached, so IsoDungeons v1.0 stays as it is.", run.Output);
         Assert.Equal(0, run.Exit);
         world.GameStarted();
-        run = await World.Run(World.Launcher, password, "--server", dead, "--dir", Path.Combine(world.Root, "empty"));
+        run = await World.Run(World.Launcher, World.WithPassword, "--server", dead, "--dir", Path.Combine(world.Root, "empty"));
         Assert.Equal(1, run.Exit);
         Assert.Contains("Connection refused", run.Output);
         Assert.DoesNotContain(" at ", run.Output);
@@ -120,14 +119,13 @@ public sealed class Jobs
         File.WriteAllText(release, "#!/bin/sh\necho \"The new launcher ran with $*.\"\nexit 7\n");
 
         IsoDungeons.BuildsServer.BuildsServer.PublishLauncher(world.Site, release, World.Commit);
-        Dictionary<string, string?> password = new() { ["ISODUNGEONS_PASSWORD"] = World.Password };
-        Run run = await World.Run(launcher, password, "--server", world.Url, "--dir", world.Dir, "--no-launch");
+        Run run = await World.Run(launcher, World.WithPassword, "--server", world.Url, "--dir", world.Dir, "--no-launch");
         Assert.Equal(0, run.Exit);
         Assert.DoesNotContain(world.Requests, r => r.Contains("/launcher/"));
         Assert.False(File.Exists(launcher + ".old"));
 
         IsoDungeons.BuildsServer.BuildsServer.PublishLauncher(world.Site, release, new string('f', 40));
-        run = await World.Run(launcher, password, "--dir", world.Dir, "--no-launch");
+        run = await World.Run(launcher, World.WithPassword, "--dir", world.Dir, "--no-launch");
         Assert.Equal(7, run.Exit);
         Assert.Contains($"The new launcher ran with --dir {world.Dir} --no-launch.", run.Output);
         Assert.Equal(File.ReadAllText(release), File.ReadAllText(launcher));
@@ -147,7 +145,7 @@ public sealed class Jobs
         world.Publish("1.0", World.FirstBuild);
         await world.Launch("--no-launch");
         Assert.Contains(world.Url, File.ReadAllText(Path.Combine(world.Dir, "launcher.json")));
-        run = await World.Run(World.Launcher, new() { ["ISODUNGEONS_PASSWORD"] = World.Password }, "--dir", world.Dir, "--no-launch");
+        run = await World.Run(World.Launcher, World.WithPassword, "--dir", world.Dir, "--no-launch");
         Assert.Contains("is up to date.", run.Output);
     }
 

@@ -39,6 +39,8 @@ public sealed class World : IAsyncDisposable
     public string Dir => Path.Combine(Root, "player");
     public string InGame(string path) => Path.Combine(Dir, "game", path);
     public string Started => InGame("started.txt");
+    public string Installed => File.ReadAllText(Path.Combine(Dir, "installed.json"));
+    public static Dictionary<string, string> WithPassword => new() { ["ISODUNGEONS_PASSWORD"] = Password };
 
     /// <summary>Publishes a build of these files, by path, on the server; returns its commit.</summary>
     public string Publish(string version, Dictionary<string, string> files, string folder = "")
@@ -53,7 +55,7 @@ public sealed class World : IAsyncDisposable
     }
 
     /// <summary>The launcher of the tests' build, as a player runs it, with the password in the environment.</summary>
-    public Task<Run> Launch(params string[] args) => Run(Launcher, new() { ["ISODUNGEONS_PASSWORD"] = Password }, ["--server", Url, "--dir", Dir, .. args]);
+    public Task<Run> Launch(params string[] args) => Run(Launcher, WithPassword, ["--server", Url, "--dir", Dir, .. args]);
 
     /// <summary>The first build, installed, and its game runnable as a Windows build can't make it.</summary>
     public async Task<string> Install()
@@ -64,13 +66,13 @@ public sealed class World : IAsyncDisposable
         return commit;
     }
 
-    /// <summary>A launcher, a .dll through dotnet or a file of its own, with these variables set or, when null, unset.</summary>
-    public static async Task<Run> Run(string launcher, Dictionary<string, string?> environment, params string[] args)
+    /// <summary>A launcher, a .dll through dotnet or a file of its own, with these variables set and no password but theirs.</summary>
+    public static async Task<Run> Run(string launcher, Dictionary<string, string> environment, params string[] args)
     {
         ProcessStartInfo info = launcher.EndsWith(".dll") ? new("dotnet", [launcher, .. args]) : new(launcher, args);
         info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
         info.Environment.Remove("ISODUNGEONS_PASSWORD");
-        foreach ((string name, string? value) in environment)
+        foreach ((string name, string value) in environment)
             info.Environment[name] = value;
         using Process process = Process.Start(info)!;
         process.StandardInput.Close();
