@@ -18,7 +18,7 @@ public sealed class Builds : IDisposable
     {
         string project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src/IsoDungeonsLauncher.csproj"));
         string output = Path.Combine(artifacts, property.Split('=')[0].TrimStart('-', 'p', ':'));
-        using Process build = Process.Start(new ProcessStartInfo("dotnet", ["build", project, property, "-o", output, "--artifacts-path", output + ".obj"]) { RedirectStandardOutput = true })!;
+        using Process build = Process.Start(new ProcessStartInfo("dotnet", ["build", project, property, "-o", output, "--artifacts-path", output + ".obj", "--disable-build-servers"]) { RedirectStandardOutput = true })!;
         string log = build.StandardOutput.ReadToEnd();
         build.WaitForExit();
         Assert.True(build.ExitCode == 0, log);
