@@ -167,9 +167,9 @@ public sealed class Jobs
     public async Task BrokenDownloadIsResumedAndABadOneTriedAgain()
     {
         await using World world = await World.Start();
-        byte[] big = RandomNumberGenerator.GetBytes(100_000);
-        string commit = world.Publish("1.0", new() { ["data/big.pak"] = Convert.ToBase64String(big) });
-        string content = File.ReadAllText(Path.Combine(world.Site, "windows", commit, "data/big.pak"));
+        string content = Convert.ToBase64String(RandomNumberGenerator.GetBytes(100_000));
+        string commit = world.Publish("1.0", new() { ["data/big.pak"] = content });
+        string served = Path.Combine(world.Site, "windows", commit, "data/big.pak");
         string sha256 = Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(content)));
         Directory.CreateDirectory(Path.Combine(world.Dir, "staging"));
         File.WriteAllText(Path.Combine(world.Dir, "staging", sha256 + ".part"), content[..40_000]);
@@ -177,7 +177,6 @@ public sealed class Jobs
         Assert.Contains($"206 /windows/{commit}/data/big.pak bytes=40000-", world.Requests);
         Assert.Equal(content, File.ReadAllText(world.InGame("data/big.pak")));
 
-        string served = Path.Combine(world.Site, "windows", commit, "data/big.pak");
         File.WriteAllText(served, content.ToUpperInvariant());
         File.Delete(world.InGame("data/big.pak"));
         world.Requests.Clear();
