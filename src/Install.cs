@@ -75,10 +75,10 @@ internal sealed class Install
 
         var info = new ProcessStartInfo(executable);
 
-            for (int by = 0; by < arguments.Count; by++)
-            {
-                info.ArgumentList.Add(arguments[by]);
-            }
+        for (int i = 0; i < arguments.Count; i++)
+        {
+            info.ArgumentList.Add(arguments[i]);
+        }
 
         info.WorkingDirectory = this.game;
         info.UseShellExecute = false;
@@ -167,12 +167,12 @@ internal sealed class Install
             string staged = Staged(group.Key);
             var targets = group.ToList();
 
-            for (int by = 0; by < targets.Count; by++)
+            for (int i = 0; i < targets.Count; i++)
             {
-                string destination = GamePath(targets[by].Path);
+                string destination = GamePath(targets[i].Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
 
-                if (by == targets.Count - 1)
+                if (i == targets.Count - 1)
                 {
                     File.Move(staged, destination, overwrite: true);
                 }
@@ -181,19 +181,19 @@ internal sealed class Install
                     File.Copy(staged, destination, overwrite: true);
                 }
 
-                Record(targets[by].Path, targets[by].Sha256);
+                Record(targets[i].Path, targets[i].Sha256);
             }
         }
 
         var kept = manifest.Files.Select(f => f.Path).ToHashSet();
-        foreach (string stale_ in this.installed.Files.Keys.Where(p => !kept.Contains(p)).ToList())
+        foreach (string removed in this.installed.Files.Keys.Where(p => !kept.Contains(p)).ToList())
         {
-            if (File.Exists(GamePath(stale_)))
+            if (File.Exists(GamePath(removed)))
             {
-                File.Delete(GamePath(stale_));
+                File.Delete(GamePath(removed));
             }
 
-            this.installed.Files.Remove(stale_);
+            this.installed.Files.Remove(removed);
         }
 
         RemoveEmptyFolders(this.game);

@@ -80,8 +80,8 @@ internal static partial class Program
             using Server server = new(settings, settingsPath);
 
             // The launcher updates itself before it's trusted to update anything else.
-            if (selfUpdate && await SelfUpdate.Run(server, args) is { } by)
-                return by;
+            if (selfUpdate && await SelfUpdate.Run(server, args) is { } exitCode)
+                return exitCode;
 
             // One per folder: two could at the same time update the same files.
             using System.IO.FileStream onlyOne = Lock(folder)
@@ -131,7 +131,7 @@ internal static partial class Program
     private static string LauncherVersion()
     {
         string? informational = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-        int commit = informational?.IndexOf('+') ?? -1;
-        return commit < 0 ? "dev" : informational![(commit + 1)..][..Math.Min(7, informational.Length - commit - 1)];
+        int plus = informational?.IndexOf('+') ?? -1;
+        return plus < 0 ? "dev" : informational![(plus + 1)..][..Math.Min(7, informational.Length - plus - 1)];
     }
 }
