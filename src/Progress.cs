@@ -28,23 +28,23 @@ internal sealed class Progress : IDisposable
         this.total = total;
         if (show)
         {
-            TimeSpan again = System.Console.IsOutputRedirected ? TimeSpan.FromSeconds(10) : TimeSpan.FromMilliseconds(500);
+            TimeSpan again = Console.IsOutputRedirected ? TimeSpan.FromSeconds(10) : TimeSpan.FromMilliseconds(500);
             timer = new Timer(_ => Print(), null, again, again);
         }
     }
 
     /// <summary>The lock the progress lines and <see cref="Note"/> write under.</summary>
-    public static readonly object Console = new();
+    public static readonly object ConsoleLock = new();
 
     public void Add(long bytes) => Interlocked.Add(ref done, bytes);
 
     /// <summary>Writes a message where the readout would have been, then lets the readout come back where it was.</summary>
     public void Note(string message)
     {
-        lock (Console)
+        lock (ConsoleLock)
         {
             // Unlike the readout above, a message ends what was on the line for good.
-            System.Console.WriteLine(System.Console.IsOutputRedirected ? message : Over(message));
+            Console.WriteLine(Console.IsOutputRedirected ? message : Over(message));
             shown = 0;
         }
     }
@@ -55,8 +55,8 @@ internal sealed class Progress : IDisposable
             return;
         timer.Dispose();
         Print();
-        if (!System.Console.IsOutputRedirected)
-            System.Console.WriteLine();
+        if (!Console.IsOutputRedirected)
+            Console.WriteLine();
     }
 
     /// <summary>Draws a line over whatever was last shown and notes how long it will stay, <c>shown</c>.</summary>
@@ -70,7 +70,7 @@ internal sealed class Progress : IDisposable
     /// <summary>The rate comes from roughly the last five seconds. The lock is shared with <see cref="Note"/>: a timer print cut short mid-line would tear a note apart.</summary>
     private void Print()
     {
-        lock (Console)
+        lock (ConsoleLock)
         {
             long now = Interlocked.Read(ref done);
             double seconds = clock.Elapsed.TotalSeconds;
@@ -81,7 +81,7 @@ internal sealed class Progress : IDisposable
             double perSecond = seconds > since ? (now - then) / (seconds - since) : 0;
 
             string line = $"{label}: {Sizes.Text(now)} of {Sizes.Text(total)} ({100.0 * now / Math.Max(total, 1):0}%), {Sizes.Text((long)perSecond)}/s";
-            System.Console.Write(System.Console.IsOutputRedirected ? line + "\n" : Over(line));
+            Console.Write(Console.IsOutputRedirected ? line + "\n" : Over(line));
         }
     }
 }
