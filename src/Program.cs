@@ -84,7 +84,7 @@ internal static partial class Program
                 return exitCode;
 
             // One per folder: two could at the same time update the same files.
-            using System.IO.FileStream onlyOne = Lock(folder)
+            using FileStream onlyOne = Lock(folder)
                 ?? throw new LauncherException("Another launcher is already running.");
             Install install = new(folder, Platform.Current);
             Manifest? remote = await Manifest(server, install);
@@ -122,10 +122,10 @@ internal static partial class Program
         }
     }
 
-    private static System.IO.FileStream? Lock(string folder)
+    private static FileStream? Lock(string folder)
     {
-        try { return new(Path.Combine(folder, "launcher.lock"), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None); }
-        catch (System.IO.IOException) { return null; }
+        try { return new(Path.Combine(folder, "launcher.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+        catch (IOException) { return null; }
     }
 
     private static string LauncherVersion()
