@@ -41,7 +41,7 @@ internal sealed class Server : IDisposable
         http.DefaultRequestHeaders.UserAgent.Add(new("IsoDungeonsLauncher", Program.Version));
         // Community editions don't ask for a password; the explicit 401 test below still catches every server that says otherwise.
         known = new(new[] { Environment.GetEnvironmentVariable("ISODUNGEONS_PASSWORD"), Program.BuiltInPassword, settings.Password }
-            .Where(p => !string.IsNullOrEmpty(p))!.Distinct()!);
+            .Where(p => !string.IsNullOrEmpty(p)).Distinct()!);
     }
 
     public void Dispose() => http.Dispose();
